@@ -1,0 +1,8 @@
+namespace LordaNia.App.Common.Ipc;
+
+public enum AppUpdateKind
+{
+    UpToDate,
+    SoftUpdate,
+    HardUpdate
+}

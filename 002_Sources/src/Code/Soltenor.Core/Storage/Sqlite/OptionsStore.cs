@@ -1,0 +1,48 @@
+using Microsoft.Data.Sqlite;
+
+namespace Soltenor.Core.Storage.Sqlite;
+
+public static class OptionsStore
+{
+	public static string? ReadValue(SqliteConnection? connection, string key)
+	{
+		if (connection == null)
+		{
+			return null;
+		}
+		lock (connection)
+		{
+			using SqliteCommand cmd = connection.CreateCommand();
+			cmd.CommandText = "SELECT Value FROM Options WHERE Key = @key";
+			cmd.Parameters.Add(new SqliteParameter("@key", (object)key));
+			object? result = cmd.ExecuteScalar();
+			return result as string;
+		}
+	}
+
+	public static void WriteValue(SqliteConnection? connection, string key, string value)
+	{
+		if (connection == null)
+		{
+			throw new InvalidOperationException("Database connection is not available");
+		}
+		lock (connection)
+		{
+			using SqliteCommand cmd = connection.CreateCommand();
+			cmd.CommandText = "INSERT OR REPLACE INTO Options (Key, Value) VALUES (@key, @value)";
+			cmd.Parameters.Add(new SqliteParameter("@key", (object)key));
+			cmd.Parameters.Add(new SqliteParameter("@value", (object)value));
+			cmd.ExecuteNonQuery();
+		}
+	}
+
+	public static bool TryReadBool(SqliteConnection? connection, string key, bool fallback)
+	{
+		string? text = ReadValue(connection, key);
+		if (!bool.TryParse(text, out var result))
+		{
+			return fallback;
+		}
+		return result;
+	}
+}

@@ -1,0 +1,47 @@
+using System.ComponentModel;
+using Microsoft.Data.Sqlite;
+
+namespace Soltenor.Core.Storage.Sqlite;
+
+public static class SqliteConnectionHelpers
+{
+	public static SqliteConnection Open(SqliteDatabaseConfig config)
+	{
+		string path = ResolvePath(config);
+		SqliteConnection conn = new SqliteConnection(((object)new SqliteConnectionStringBuilder
+		{
+			Mode = config.Mode,
+			DataSource = path
+		}).ToString());
+		conn.Open();
+		if (config.MigrationScriptProvider != null && config.CurrentVersion > 0)
+		{
+			SqliteMigrationRunner.Migrate(conn, config.CurrentVersion, config.MigrationScriptProvider);
+		}
+		return conn;
+	}
+
+	public static void DisposeQuietly(ref SqliteConnection? connection)
+	{
+		if (connection == null)
+		{
+			return;
+		}
+		try
+		{
+			connection.Close();
+			((Component)(object)connection).Dispose();
+		}
+		catch
+		{
+		}
+		connection = null;
+	}
+
+	private static string ResolvePath(SqliteDatabaseConfig config)
+	{
+		string folder = Path.Combine(Environment.GetFolderPath(config.Folder), config.AppFolderName);
+		Directory.CreateDirectory(folder);
+		return Path.Combine(folder, config.FileName);
+	}
+}

@@ -1,0 +1,3 @@
+namespace Soltenor.Core.Storage.Sqlite;
+
+public sealed record SqliteDbPaths(string AppFolderName, string ServiceOptionsDbFileName, string ServiceStatisticsDbFileName);

@@ -1,0 +1,6 @@
+namespace Soltenor.Core.Certificates;
+
+public interface ICertificateManager
+{
+    void InstallRootCertificate();
+}

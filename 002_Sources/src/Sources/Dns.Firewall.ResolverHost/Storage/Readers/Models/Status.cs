@@ -1,0 +1,4 @@
+namespace Soltenor.Core.Storage.Models
+{
+    public enum Status { Blocked, Scanned }
+}

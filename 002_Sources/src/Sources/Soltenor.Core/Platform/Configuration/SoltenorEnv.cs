@@ -1,0 +1,7 @@
+namespace Soltenor.Core.Platform.Configuration;
+
+public enum SoltenorEnv
+{
+    OTE,
+    Production,
+}

@@ -1,0 +1,7 @@
+namespace Soltenor.Core.Platform.Configuration;
+
+public enum SoltenorProduct
+{
+    DnsFirewall,
+    LordaNia,
+}

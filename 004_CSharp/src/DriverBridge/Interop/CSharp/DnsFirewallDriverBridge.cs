@@ -1,0 +1,6 @@
+namespace DnsFirewall.DriverBridge.Interop {
+
+public class DnsFirewallDriverBridge {
+}
+
+}

@@ -1,0 +1,7 @@
+namespace LordaNia.Common.Ipc.Models;
+
+public enum ProtectionLevel
+{
+    Protected = 0,
+    Family = 1
+};
