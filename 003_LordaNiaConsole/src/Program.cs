@@ -51,6 +51,7 @@ builder.Logging.AddDnsFirewallSqliteLogger(opts =>
 builder.Services.AddSingleton<PipeServer<string>>(_ =>
 {
 	var server = new PipeServer<string>(EnvConstants.PipeName);
+	if (!OperatingSystem.IsWindows()) return server;
 	var pipeSecurity = new PipeSecurity();
 	var usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
 	pipeSecurity.AddAccessRule(new PipeAccessRule(

@@ -38,7 +38,7 @@ internal static class ServiceCollectionExtensions
 			new DnsFirewallEngine(
 				sp.GetRequiredService<DnsFilterBridge>(),
 				Global.DnsCryptConfigurationFilePath,
-				baseLogDirectory: EnvConstants.BaseLogDirectory));
+				logDirectory: EnvConstants.BaseLogDirectory));
 
 		services.AddSingleton<IResolverConfigurationStore>(sp =>
 		{

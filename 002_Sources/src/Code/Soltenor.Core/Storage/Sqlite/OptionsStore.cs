@@ -36,12 +36,12 @@ public static class OptionsStore
 		}
 	}
 
-	public static bool TryReadBool(SqliteConnection? connection, string key, bool fallback)
+	public static bool TryReadBool(SqliteConnection? connection, string key, bool defaultValue)
 	{
 		string? text = ReadValue(connection, key);
 		if (!bool.TryParse(text, out var result))
 		{
-			return fallback;
+			return defaultValue;
 		}
 		return result;
 	}

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Extensions.Logging;
 using System.Runtime.InteropServices;
-using Soltenor.Core.Ipc.Interfaces;
 
 namespace Soltenor.Core.Platform.Native;
 

@@ -4,7 +4,6 @@ using System.Reactive.Subjects;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Soltenor.Core.Ipc.Driver;
 using Soltenor.Core.Ipc.Models;
 using Soltenor.Core.ResolverHost.Dtos;
 using Soltenor.Core.Rules.Models;

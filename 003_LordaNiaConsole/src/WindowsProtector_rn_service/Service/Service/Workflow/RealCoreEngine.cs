@@ -69,6 +69,55 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
 
     private bool _disposed;
 
+    public RealCoreEngine(
+        IDnsFirewallEngine engine,
+        Soltenor.Core.Rules.ControlPlaneBypassRules defaultRules,
+        IProtectionLevelStore levelStore,
+        IProtectionStateStore stateStore,
+        IEulaStore eulaStore,
+        IDohResolverSelector resolver,
+        Soltenor.Core.Platform.Native.IDnsCacheFlusher dnsCacheFlusher,
+        IShieldNetworkClient network,
+        IResolverUnreachableWatcher unreachableWatcher,
+        IDohHealthProbe dohHealthProbe,
+        ILogger<RealCoreEngine> logger)
+    {
+        _engine = engine;
+        _defaultRules = defaultRules;
+        _levelStore = levelStore;
+        _stateStore = stateStore;
+        _eulaStore = eulaStore;
+        _resolver = resolver;
+        _dnsCacheFlusher = dnsCacheFlusher;
+        _network = network;
+        _unreachableWatcher = unreachableWatcher;
+        _dohHealthProbe = dohHealthProbe;
+        _logger = logger;
+
+        _protectionLevel = new BehaviorSubject<ProtectionLevel>(_levelStore.Get());
+        _appState = new BehaviorSubject<AppState>(new AppState.NotProtected());
+
+        _statusSubscription = _engine.StatusTracker
+            .Select(MapStatus)
+            .Subscribe(_appState.OnNext);
+
+        // The OS resolver cache holds answers from before the switch: flush it whenever
+        // the engine comes up or goes down.
+        _cacheFlushSubscription = _engine.StatusTracker
+            .Where(status => status is Soltenor.Core.Ipc.Models.EngineStatus.Running or Soltenor.Core.Ipc.Models.EngineStatus.Stopped)
+            .DistinctUntilChanged()
+            .Subscribe(_ => _dnsCacheFlusher.Flush());
+
+        _unreachableSubscription = _unreachableWatcher.Detected
+            .Subscribe(detected => _ = HandleResolverUnreachable());
+
+        // The first tick must not be taken for a resume from sleep.
+        _lastWatchdogTickUtcTicks = DateTime.UtcNow.Ticks;
+        _engineWatchdogTimer = new Timer(OnWatchdogTimer, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+        if (Soltenor.Core.Platform.Configuration.EnvConstants.WatchdogEnabled)
+            _engineWatchdogTimer.Change(EngineActiveCheckInterval, EngineActiveCheckInterval);
+    }
+
     public IObservable<AppState> AppState => _appState.AsObservable();
     public IObservable<ProtectionLevel> ProtectionLevel => _protectionLevel.AsObservable();
     public AppState CurrentAppState => _appState.Value;
@@ -213,7 +262,7 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
         try
         {
             var r = await _network.PerformDomainLookupAsync(domain, protection, ct).ConfigureAwait(false);
-            return new DomainLookupResult(domain, r.Block, r.Categories ?? Array.Empty<string>());
+            return new DomainLookupResult(domain, r.Block, r.Categories ?? new List<string>());
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)
@@ -420,7 +469,7 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
             }
 
             int pinnedStatus = 0;
-            if (DriverPinnedState.IsPinned(ref pinnedStatus))
+            if (DriverPinnedState.IsPinned(out pinnedStatus))
             {
                 // A pinned driver image cannot recover without a reboot; re-arming would only keep failing.
                 _failOpenStreak = 0;
@@ -545,11 +594,11 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
 
     private AppState MapStatus(Soltenor.Core.Ipc.Models.EngineStatus status) => status switch
     {
-        Soltenor.Core.Ipc.Models.EngineStatus.Connecting => new AppState.Connecting(),
-        Soltenor.Core.Ipc.Models.EngineStatus.Connected => new AppState.ProtectedByApp(),
-        Soltenor.Core.Ipc.Models.EngineStatus.Disconnected => new AppState.NotProtected(),
-        Soltenor.Core.Ipc.Models.EngineStatus.Disconnecting => new AppState.NotProtected(),
-        Soltenor.Core.Ipc.Models.EngineStatus.Error => new AppState.NotProtected(),
+        Soltenor.Core.Ipc.Models.EngineStatus.Starting => new AppState.Connecting(),
+        Soltenor.Core.Ipc.Models.EngineStatus.Running => new AppState.ProtectedByApp(),
+        Soltenor.Core.Ipc.Models.EngineStatus.Stopped => new AppState.NotProtected(),
+        Soltenor.Core.Ipc.Models.EngineStatus.Uninitialized => new AppState.NotProtected(),
+        Soltenor.Core.Ipc.Models.EngineStatus.Faulted => new AppState.NotProtected(),
         _ => new AppState.Unknown()
     };
 }
