@@ -28,6 +28,21 @@ internal sealed class RequestLog
         Execute("INSERT INTO dns_request_log (startDate, domain, edeOptions, upstream, dnsStatus) VALUES (@d, @n, @e, @u, @s)",
             ("@d", at.ToString("yyyy-MM-dd HH:mm:ss.fffffff")), ("@n", domain), ("@e", (object?)edeOptions ?? DBNull.Value), ("@u", upstream), ("@s", status));
 
+    public void AddMany(int count, DateTime at)
+    {
+        using var connection = Open();
+        using var transaction = connection.BeginTransaction();
+        for (var i = 0; i < count; i++)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = "INSERT INTO dns_request_log (startDate, domain, dnsStatus) VALUES (@d, @n, 'PASS')";
+            command.Parameters.AddWithValue("@d", at.ToString("yyyy-MM-dd HH:mm:ss.fffffff"));
+            command.Parameters.AddWithValue("@n", $"bulk{i}.test.");
+            command.ExecuteNonQuery();
+        }
+        transaction.Commit();
+    }
+
     public SqliteConnection Open()
     {
         var connection = new SqliteConnection(_connectionString);
