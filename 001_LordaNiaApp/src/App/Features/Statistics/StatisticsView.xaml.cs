@@ -84,7 +84,7 @@ public sealed partial class StatisticsView : UserControl
                 Category = block.Category,
                 BlockTime = block.LastBlockedText,
                 BlockCount = block.Count,
-                AllBlockTimes = new(block.AllTimes),
+                AllBlockTimes = new List<string>(block.AllTimes),
             };
             card.CopyRequested += OnCopyRequested;
             card.SubmitForReviewRequested += OnSubmitForReviewRequested;

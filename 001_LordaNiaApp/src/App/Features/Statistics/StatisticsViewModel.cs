@@ -102,7 +102,7 @@ public sealed class StatisticsViewModel : IDisposable
         return DomainCategoryDisplay.ForSlug(categorySlug);
     }
 
-    private void OnStatsChanged(System.Reactive.Unit _)
+    private void OnStatsChanged(System.Reactive.Unit unit)
     {
         _ = RefreshCountersAsync();
     }

@@ -1,5 +1,6 @@
 using System;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
@@ -30,6 +31,20 @@ public sealed partial class SettingsRow : UserControl
             typeof(SettingsRow),
             new PropertyMetadata(true, OnShowChevronChanged));
 
+    public static readonly DependencyProperty GlyphProperty =
+        DependencyProperty.Register(
+            nameof(Glyph),
+            typeof(string),
+            typeof(SettingsRow),
+            new PropertyMetadata(string.Empty, OnGlyphChanged));
+
+    public static readonly DependencyProperty ItemAutomationNameProperty =
+        DependencyProperty.Register(
+            nameof(ItemAutomationName),
+            typeof(string),
+            typeof(SettingsRow),
+            new PropertyMetadata(string.Empty, OnItemAutomationNameChanged));
+
     public event EventHandler Click;
 
     public SettingsRow()
@@ -55,6 +70,33 @@ public sealed partial class SettingsRow : UserControl
     {
         get => (bool)GetValue(ShowChevronProperty);
         set => SetValue(ShowChevronProperty, value);
+    }
+
+    /// <summary>A font glyph shown in the icon column.</summary>
+    public string Glyph
+    {
+        get => (string)GetValue(GlyphProperty);
+        set => SetValue(GlyphProperty, value);
+    }
+
+    /// <summary>The row's name for assistive technology.</summary>
+    public string ItemAutomationName
+    {
+        get => (string)GetValue(ItemAutomationNameProperty);
+        set => SetValue(ItemAutomationNameProperty, value);
+    }
+
+    private static void OnGlyphChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        if (d is SettingsRow row)
+        {
+            row.GlyphIcon.Glyph = e.NewValue as string ?? string.Empty;
+        }
+    }
+
+    private static void OnItemAutomationNameChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        AutomationProperties.SetName(d, e.NewValue as string ?? string.Empty);
     }
 
     private void OnTapped(object sender, TappedRoutedEventArgs e)
@@ -91,6 +133,7 @@ public sealed partial class SettingsRow : UserControl
     {
         ApplyIcon(IconSource);
         TitleText.Text = Title;
+        GlyphIcon.Glyph = Glyph;
         ChevronImage.Visibility = ShowChevron ? Visibility.Visible : Visibility.Collapsed;
     }
 

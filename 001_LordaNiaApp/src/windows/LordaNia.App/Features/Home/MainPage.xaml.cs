@@ -25,6 +25,7 @@ public sealed partial class MainPage : Page
     private const string SuccessToastGlyph = "\uE946";
 
     private readonly IAppEnvUseCase _env;
+    private readonly IUiCommandSender _commands;
     private readonly EulaStore _eula;
     private readonly HomeView _homeView;
     private readonly StatisticsView _statisticsView;
@@ -41,12 +42,14 @@ public sealed partial class MainPage : Page
     public MainPage(
         IAppEnvUseCase env,
         ICoreEventStream events,
+        IUiCommandSender commands,
         EulaStore eula,
         HomeViewModel homeViewModel,
         DomainLookupViewModel domainLookupViewModel,
         StatisticsViewModel statisticsViewModel)
     {
         this._env = env;
+        this._commands = commands;
         this._eula = eula;
         this._hasAgreed = eula.HasAgreed;
         this.InitializeComponent();
@@ -248,11 +251,19 @@ public sealed partial class MainPage : Page
         }
     }
 
-    private void OnLicenseAgreed(object? sender, EventArgs e)
+    private async void OnLicenseAgreed(object? sender, EventArgs e)
     {
         this._hasAgreed = true;
         this._eula.SetAgreed();
         this.Nav.SelectedItem = this.HomeNavItem;
+        try
+        {
+            await this._commands.SetEulaAgreedAsync(true);
+        }
+        catch (Exception ex)
+        {
+            CrashLogger.Log("SetEulaAgreed failed", ex);
+        }
     }
 
     public void NavigateTo(string tag)
