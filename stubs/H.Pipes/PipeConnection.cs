@@ -40,8 +40,32 @@ public sealed class PipeConnection<T> : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Hands every message to <paramref name="onMessage"/> until the other end closes the link
+    /// (or breaks it mid-frame) or <paramref name="ct"/> is cancelled; other failures go to
+    /// <paramref name="onError"/>.
+    /// </summary>
+    internal async Task ReadUntilClosedAsync(Action<T> onMessage, Action<Exception> onError, CancellationToken ct)
+    {
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                var message = await ReadAsync(ct);
+                if (message is null) return;
+                onMessage(message);
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException) { }
+        catch (Exception ex)
+        {
+            onError(ex);
+        }
+    }
+
     /// <summary>Reads one frame; null when the other end closed the link.</summary>
-    internal async Task<T?> ReadAsync(CancellationToken ct)
+    private async Task<T?> ReadAsync(CancellationToken ct)
     {
         var header = new byte[4];
         if (!await ReadExactlyOrEndAsync(header, ct)) return default;

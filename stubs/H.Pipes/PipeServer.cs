@@ -122,24 +122,10 @@ public sealed class PipeServer<T> : IAsyncDisposable
 
     private async Task ReadLoopAsync(PipeConnection<T> connection, CancellationToken ct)
     {
-        try
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                var message = await connection.ReadAsync(ct);
-                if (message is null) break;
-                MessageReceived?.Invoke(this, new ConnectionMessageEventArgs<T>(connection, message));
-            }
-        }
-        catch (OperationCanceledException) { }
-        catch (Exception ex) when (ex is IOException or ObjectDisposedException)
-        {
-            // The client went away mid-frame.
-        }
-        catch (Exception ex)
-        {
-            ExceptionOccurred?.Invoke(this, new ExceptionEventArgs(ex));
-        }
+        await connection.ReadUntilClosedAsync(
+            message => MessageReceived?.Invoke(this, new ConnectionMessageEventArgs<T>(connection, message)),
+            ex => ExceptionOccurred?.Invoke(this, new ExceptionEventArgs(ex)),
+            ct);
         Drop(connection);
     }
 

@@ -42,8 +42,15 @@ public sealed class ServiceJobTests
         Assert.Equal("True", Option(home, "ProtectionEnabled"));
     }
 
-    [Fact]
-    public async Task StopProxy_leaves_the_machine_unprotected_and_clears_the_flag()
+    public static TheoryData<ToCoreMessageDto, string> StopCommands => new()
+    {
+        { new ToCoreMessageDto.StopProxy(), "Success_ProxyStopped" },
+        { new ToCoreMessageDto.KillProxy(), "Success_ProxyKilled" },
+    };
+
+    [Theory]
+    [MemberData(nameof(StopCommands))]
+    public async Task StopProxy_and_KillProxy_leave_the_machine_unprotected_and_clear_the_flag(ToCoreMessageDto command, string successKey)
     {
         using var home = new ServiceHome();
         using var service = home.Start();
@@ -51,22 +58,7 @@ public sealed class ServiceJobTests
         await StartProtectionAsync(client);
         var skip = client.Received.Count;
 
-        await client.RequestAsync<Msg.SuccessMessage>(new ToCoreMessageDto.StopProxy(), m => m.Key == "Success_ProxyStopped");
-
-        await client.WaitForAsync<Msg.ProxyStateChanged>(m => m.ProxyState == "NotProtected", skip);
-        Assert.Equal("False", Option(home, "ProtectionEnabled"));
-    }
-
-    [Fact]
-    public async Task KillProxy_stops_protection()
-    {
-        using var home = new ServiceHome();
-        using var service = home.Start();
-        await using var client = await CoreClient.ConnectAsync(home.PipeName);
-        await StartProtectionAsync(client);
-        var skip = client.Received.Count;
-
-        await client.RequestAsync<Msg.SuccessMessage>(new ToCoreMessageDto.KillProxy(), m => m.Key == "Success_ProxyKilled");
+        await client.RequestAsync<Msg.SuccessMessage>(command, m => m.Key == successKey);
 
         await client.WaitForAsync<Msg.ProxyStateChanged>(m => m.ProxyState == "NotProtected", skip);
         Assert.Equal("False", Option(home, "ProtectionEnabled"));
