@@ -114,10 +114,11 @@ public sealed class TrayService : IDisposable
         }
     }
 
+    // Closing the window only hides it, so exiting ends the process, as the session-end exit does.
     private void Exit()
     {
         Dispose();
-        Microsoft.UI.Xaml.Application.Current.Exit();
+        System.Environment.Exit(0);
     }
 
     // Menu callbacks arrive on the tray's message thread.

@@ -25,7 +25,7 @@ public sealed class DeviceInfoProvider : IDeviceInfoProvider
 
     public string DeviceName => Environment.MachineName;
 
-    public string Os => OperatingSystem.IsWindows() ? "windows" : RuntimeInformation.OSDescription.Split(' ')[0].ToLowerInvariant();
+    public string Os => OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux";
 
     public string OsSubclass => Environment.OSVersion.VersionString;
 
