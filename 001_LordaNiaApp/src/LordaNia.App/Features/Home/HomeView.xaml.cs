@@ -386,7 +386,8 @@ public sealed partial class HomeView : UserControl
             To = toHeight,
             Duration = duration,
             EasingFunction = easing,
-            EnableDependentAnimation = true
+            EnableDependentAnimation = true,
+            FillBehavior = FillBehavior.Stop
         };
         Storyboard.SetTarget(heightAnim, LevelOptionsHost);
         Storyboard.SetTargetProperty(heightAnim, "Height");
