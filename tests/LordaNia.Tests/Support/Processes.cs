@@ -70,7 +70,7 @@ internal sealed class ServiceHome : IDisposable
         PipeName = AppName + ".Core";
         Root = Directory.CreateTempSubdirectory("lordania-").FullName;
         InstallDir = Path.Combine(Root, "install");
-        CopyDirectory(Build.OutputOf("003_LordaNiaConsole"), InstallDir);
+        CopyDirectory(Build.OutputOf(Path.Combine("src", "LordaNia.Service")), InstallDir);
         DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), AppName);
         Directory.CreateDirectory(DataDir);
     }
