@@ -1,3 +1,4 @@
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Text.Json;
@@ -5,7 +6,6 @@ using LordaNia.Common.Ipc.Dtos;
 using H.Pipes;
 using H.Pipes.Args;
 using Microsoft.Extensions.Logging;
-using DisposableComposite = System.Reactive.Disposables.CompositeDisposable;
 
 namespace LordaNia.Common.Ipc.Client;
 
@@ -33,7 +33,7 @@ public sealed class ClientIpcTransport : IClientIpcTransport
     private readonly PipeClient<string> _client;
     private readonly ILogger<ClientIpcTransport> _logger;
     private readonly BehaviorSubject<bool> _connected = new(false);
-    private readonly DisposableComposite _disposables = new();
+    private readonly CompositeDisposable _disposables = new();
 
     // Serializes reconnection attempts so concurrent Sends do not race _client.ConnectAsync.
     private readonly SemaphoreSlim _sendGate = new(1, 1);

@@ -100,9 +100,8 @@ public sealed class ShieldNetworkClient : IShieldNetworkClient
             _logger.LogInformation("GET {Path} -> {StatusCode} ({ElapsedMs}ms).",
                 relativePath, (int)response.StatusCode, stopwatch.ElapsedMilliseconds);
             response.EnsureSuccessStatusCode();
-            var result = await response.Content.ReadFromJsonAsync<TResp>(JsonOptions, ct)
+            return await response.Content.ReadFromJsonAsync<TResp>(JsonOptions, ct)
                 ?? throw new InvalidOperationException($"Failed to deserialize {typeof(TResp).Name} from GET {relativePath}: body was null or JSON null.");
-            return result;
         }
         catch (OperationCanceledException)
         {

@@ -1,6 +1,3 @@
-using System.Text.Json.Serialization;
-using LordaNia.Common.Ipc.Dtos;
-
 namespace LordaNia.Common.Ipc.Models;
 
 public static class MessageKeys
