@@ -6,11 +6,11 @@ namespace LordaNia.Service;
 public sealed class PipeWorker : BackgroundService
 {
 	private readonly IServiceIpcTransport _transport;
-	private readonly Microsoft.Extensions.Logging.ILogger<PipeWorker> _logger;
+	private readonly ILogger<PipeWorker> _logger;
 
 	public PipeWorker(
 		IServiceIpcTransport transport,
-		Microsoft.Extensions.Logging.ILogger<PipeWorker> logger)
+		ILogger<PipeWorker> logger)
 	{
 		_transport = transport;
 		_logger = logger;

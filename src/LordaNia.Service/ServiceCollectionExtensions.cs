@@ -29,7 +29,7 @@ internal static class ServiceCollectionExtensions
 	public static IServiceCollection AddLordaNiaEngine(this IServiceCollection services)
 	{
 		services.AddSingleton(sp => new DnsFilterBridge(
-			sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<DnsFilterBridge>>(),
+			sp.GetRequiredService<ILogger<DnsFilterBridge>>(),
 			EnvConstants.BaseLogDirectory,
 			driverServiceName: EnvConstants.DriverServiceName,
 			driverDevicePath: EnvConstants.DriverDevicePath));
@@ -41,12 +41,9 @@ internal static class ServiceCollectionExtensions
 				logDirectory: EnvConstants.BaseLogDirectory));
 
 		services.AddSingleton<IResolverConfigurationStore>(sp =>
-		{
-			var loggerFactory = sp.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>();
-			var logger = Microsoft.Extensions.Logging.LoggerFactoryExtensions.CreateLogger<ResolverConfigurationStore>(
-				loggerFactory);
-			return new ResolverConfigurationStore(logger, Global.DnsCryptConfigurationFilePath);
-		});
+			new ResolverConfigurationStore(
+				sp.GetRequiredService<ILogger<ResolverConfigurationStore>>(),
+				Global.DnsCryptConfigurationFilePath));
 
 		services.AddSingleton<IDohResolverSelector, DohResolverSelector>();
 		services.AddSingleton<IDnsCacheFlusher, DnsCacheFlusher>();
@@ -64,22 +61,22 @@ internal static class ServiceCollectionExtensions
 		services.AddSingleton<IStatisticsRepository>(sp =>
 			new StatisticsRepository(
 				() => sp.GetRequiredService<IServiceSqliteConnectionFactory>().StatisticsDb,
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<StatisticsRepository>>()));
+				sp.GetRequiredService<ILogger<StatisticsRepository>>()));
 		services.AddHostedService<StatsChangePublisher>();
 		services.AddSingleton<IResolverUnreachableWatcher>(sp =>
 			new ResolverUnreachableWatcher(
 				sp.GetRequiredService<IStatisticsRepository>(),
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ResolverUnreachableWatcher>>()));
+				sp.GetRequiredService<ILogger<ResolverUnreachableWatcher>>()));
 		services.AddSingleton<IDohHealthProbe>(sp =>
 			new DohHealthProbe(
 				EnvConstants.DohHealthUrl,
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<DohHealthProbe>>()));
+				sp.GetRequiredService<ILogger<DohHealthProbe>>()));
 
 		services.AddSingleton<IShieldNetworkClient>(sp =>
 			new ShieldNetworkClient(
 				CreateApiHttpClient(),
 				EnvConstants.ApiLink,
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ShieldNetworkClient>>()));
+				sp.GetRequiredService<ILogger<ShieldNetworkClient>>()));
 
 		services.AddSingleton<IAppVersionChecker>(sp =>
 			new AppVersionChecker(
@@ -87,14 +84,14 @@ internal static class ServiceCollectionExtensions
 				sp.GetRequiredService<IShieldNetworkClient>(),
 				sp.GetRequiredService<ICoreEngine>(),
 				CurrentAppVersion(),
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<AppVersionChecker>>()));
+				sp.GetRequiredService<ILogger<AppVersionChecker>>()));
 
 		services.AddSingleton(sp =>
 			new ControlPlaneBypassRules(
 				new[] { EnvConstants.ApiLink },
 				EnvConstants.LocalDomainBypass,
 				EnvConstants.DebugBypassDomains,
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ControlPlaneBypassRules>>()));
+				sp.GetRequiredService<ILogger<ControlPlaneBypassRules>>()));
 
 		services.AddSingleton<ICoreEngine>(sp =>
 			new RealCoreEngine(
@@ -108,7 +105,7 @@ internal static class ServiceCollectionExtensions
 				sp.GetRequiredService<IShieldNetworkClient>(),
 				sp.GetRequiredService<IResolverUnreachableWatcher>(),
 				sp.GetRequiredService<IDohHealthProbe>(),
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<RealCoreEngine>>()));
+				sp.GetRequiredService<ILogger<RealCoreEngine>>()));
 
 		AddDeviceRegistration(services);
 		return services;
@@ -126,7 +123,7 @@ internal static class ServiceCollectionExtensions
 		services.AddSingleton<IDeviceInfoProvider>(sp =>
 			new DeviceInfoProvider(
 				CurrentAppVersion(),
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<DeviceInfoProvider>>()));
+				sp.GetRequiredService<ILogger<DeviceInfoProvider>>()));
 
 		services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
 
@@ -134,7 +131,7 @@ internal static class ServiceCollectionExtensions
 			new FileRegistrationStore(
 				RegistrationDataDirectory(),
 				sp.GetRequiredService<ISecretProtector>(),
-				sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<FileRegistrationStore>>()));
+				sp.GetRequiredService<ILogger<FileRegistrationStore>>()));
 		services.AddSingleton<IDeviceRegistrationRepository, DeviceRegistrationRepository>();
 
 		services.AddSingleton<IRegisterDeviceUseCase, RegisterDeviceUseCase>();
@@ -174,7 +171,7 @@ internal static class ServiceCollectionExtensions
 	private static string CurrentAppVersion()
 	{
 		var raw = typeof(ServiceCollectionExtensions).Assembly
-			.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+			.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
 			?.InformationalVersion;
 		if (string.IsNullOrWhiteSpace(raw)) return "0.0.0";
 		var plus = raw.IndexOf('+');

@@ -1,6 +1,7 @@
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using LordaNia.Common.Ipc.Dtos;
+using LordaNia.Common.Ipc.Models;
 using LordaNia.Common.Ipc.Service;
 using LordaNia.Service.Workflow;
 using Microsoft.Extensions.Logging;
@@ -73,27 +74,27 @@ public sealed class UiCommandHandler : IUiCommandHandler, IDisposable
                     // an automatic Start stays silent.
                     var started = await _engine.StartProtectionAsync(CancellationToken.None);
                     if (started && !start.IsAutomatic)
-                        await SendSuccessAsync("Success_ProxyStarted");
+                        await SendSuccessAsync(MessageKeys.SuccessProxyStarted);
                     break;
 
                 case ToCoreMessageDto.StopProxy:
                     await _engine.StopProtectionAsync(CancellationToken.None);
-                    await SendSuccessAsync("Success_ProxyStopped");
+                    await SendSuccessAsync(MessageKeys.SuccessProxyStopped);
                     break;
 
                 case ToCoreMessageDto.KillProxy:
                     await _engine.KillProtectionAsync(CancellationToken.None);
-                    await SendSuccessAsync("Success_ProxyKilled");
+                    await SendSuccessAsync(MessageKeys.SuccessProxyKilled);
                     break;
 
                 case ToCoreMessageDto.SetEulaAgreed eula:
                     _engine.SetHasAgreedToEula(eula.Agreed);
-                    await SendSuccessAsync("Success_EulaAgreed");
+                    await SendSuccessAsync(MessageKeys.SuccessEulaAgreed);
                     break;
 
                 case ToCoreMessageDto.ChangeProtectionLevel changeLevel:
                     await _engine.ChangeProtectionLevelAsync(changeLevel.Level, CancellationToken.None);
-                    await SendSuccessAsync("Success_ProtectionLevelChanged");
+                    await SendSuccessAsync(MessageKeys.SuccessProtectionLevelChanged);
                     break;
 
                 case ToCoreMessageDto.PerformDomainLookup lookup:
@@ -128,9 +129,9 @@ public sealed class UiCommandHandler : IUiCommandHandler, IDisposable
 
     private static string ErrorKeyFor(ToCoreMessageDto command) => command switch
     {
-        ToCoreMessageDto.StartProxy => "Error_ProxyStart",
-        ToCoreMessageDto.StopProxy or ToCoreMessageDto.KillProxy => "Error_ProxyStop",
-        _ => "Error_CommandProcessing",
+        ToCoreMessageDto.StartProxy => MessageKeys.ErrorProxyStart,
+        ToCoreMessageDto.StopProxy or ToCoreMessageDto.KillProxy => MessageKeys.ErrorProxyStop,
+        _ => MessageKeys.ErrorCommandProcessing,
     };
 
     private async Task HandleDomainLookupAsync(ToCoreMessageDto.PerformDomainLookup command)
@@ -146,7 +147,7 @@ public sealed class UiCommandHandler : IUiCommandHandler, IDisposable
             // Send a null-result response with the request Id first so the
             // matching request is answered, then the error message.
             await _transport.SendAsync(new FromCoreMessageDto.DomainLookupResponse(command.Id, null));
-            await SendErrorAsync("Error_DomainLookup");
+            await SendErrorAsync(MessageKeys.ErrorDomainLookup);
         }
     }
 
@@ -160,14 +161,14 @@ public sealed class UiCommandHandler : IUiCommandHandler, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "GetStatistics failed (page {Page})", command.Page);
-            await SendErrorAsync("Error_Statistics");
+            await SendErrorAsync(MessageKeys.ErrorStatistics);
         }
     }
 
     /// <summary>
     /// Returns the overall counters and one page of blocked-domain rows.
     /// </summary>
-    private async Task<LordaNia.Common.Ipc.Models.StatisticsSnapshot> BuildStatisticsSnapshotAsync(int page, int pageSize)
+    private async Task<StatisticsSnapshot> BuildStatisticsSnapshotAsync(int page, int pageSize)
     {
         var safePageSize = pageSize <= 0 ? 20 : pageSize;
         var scannedTotal = await _statistics.GetTotalRequestsCountAsync(CancellationToken.None);
@@ -176,13 +177,13 @@ public sealed class UiCommandHandler : IUiCommandHandler, IDisposable
         var entries = await _statistics.GetRecentBlockedDomainsAsync(0, CancellationToken.None);
         var totalPages = entries.Count == 0 ? 1 : (int)Math.Ceiling(entries.Count / (double)safePageSize);
         var currentPage = Math.Clamp(page <= 0 ? 1 : page, 1, totalPages);
-        var pageAccesses = entries
+        var pageEntries = entries
             .Skip((currentPage - 1) * safePageSize)
             .Take(safePageSize)
             .ToList();
 
-        return new LordaNia.Common.Ipc.Models.StatisticsSnapshot(
-            scannedTotal, blockedTotal, pageAccesses, currentPage, totalPages);
+        return new StatisticsSnapshot(
+            scannedTotal, blockedTotal, pageEntries, currentPage, totalPages);
     }
 
     private Task SendSuccessAsync(string messageKey) =>

@@ -13,7 +13,7 @@ namespace LordaNia.Service.Storage
         {
             try
             {
-                return OptionsStore.TryReadBool(_connections.ServiceDb, "HasAgreedToEULA", defaultValue: false);
+                return OptionsStore.TryReadBool(_connections.ServiceDb, ShieldOptionKey.HasAgreedToEULA, defaultValue: false);
             }
             catch (Exception ex)
             {
@@ -26,7 +26,7 @@ namespace LordaNia.Service.Storage
         {
             try
             {
-                OptionsStore.WriteValue(_connections.ServiceDb, "HasAgreedToEULA", agreed.ToString());
+                OptionsStore.WriteValue(_connections.ServiceDb, ShieldOptionKey.HasAgreedToEULA, agreed.ToString());
             }
             catch (Exception ex)
             {

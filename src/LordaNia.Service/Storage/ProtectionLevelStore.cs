@@ -16,7 +16,7 @@ namespace LordaNia.Service.Storage
         {
             try
             {
-            string? raw = OptionsStore.ReadValue(_connections.ServiceDb, "ProtectionLevel");
+            string? raw = OptionsStore.ReadValue(_connections.ServiceDb, ShieldOptionKey.ProtectionLevel);
                 return Enum.TryParse(raw, ignoreCase: true, out ProtectionLevel parsed)
                     ? parsed
                     : DefaultLevel;
@@ -32,7 +32,7 @@ namespace LordaNia.Service.Storage
         {
             try
             {
-            OptionsStore.WriteValue(_connections.ServiceDb, "ProtectionLevel", level.ToString());
+            OptionsStore.WriteValue(_connections.ServiceDb, ShieldOptionKey.ProtectionLevel, level.ToString());
             }
             catch (Exception ex)
             {

@@ -13,7 +13,7 @@ namespace LordaNia.Service.Storage
         {
             try
             {
-                return OptionsStore.TryReadBool(_connections.ServiceDb, "ProtectionEnabled", defaultValue: false);
+                return OptionsStore.TryReadBool(_connections.ServiceDb, ShieldOptionKey.ProtectionEnabled, defaultValue: false);
             }
             catch (Exception ex)
             {
@@ -26,7 +26,7 @@ namespace LordaNia.Service.Storage
         {
             try
             {
-                OptionsStore.WriteValue(_connections.ServiceDb, "ProtectionEnabled", enabled.ToString());
+                OptionsStore.WriteValue(_connections.ServiceDb, ShieldOptionKey.ProtectionEnabled, enabled.ToString());
             }
             catch (Exception ex)
             {

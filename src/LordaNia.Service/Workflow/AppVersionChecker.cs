@@ -10,7 +10,7 @@ public sealed class AppVersionChecker : IAppVersionChecker, IDisposable
 	private readonly IShieldNetworkClient _network;
 	private readonly ICoreEngine _engine;
 	private readonly string _currentVersion;
-	private readonly Microsoft.Extensions.Logging.ILogger<AppVersionChecker> _logger;
+	private readonly ILogger<AppVersionChecker> _logger;
 	private readonly IDisposable _clientConnectedSubscription;
 
 	private FromCoreMessageDto.AppVersionChecked? _current;
@@ -20,7 +20,7 @@ public sealed class AppVersionChecker : IAppVersionChecker, IDisposable
 		IShieldNetworkClient network,
 		ICoreEngine engine,
 		string currentVersion,
-		Microsoft.Extensions.Logging.ILogger<AppVersionChecker> logger)
+		ILogger<AppVersionChecker> logger)
 	{
 		_transport = transport;
 		_network = network;

@@ -1,10 +1,10 @@
-using System;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using System.Threading;
-using System.Threading.Tasks;
+using Soltenor.Core.Ipc.Models;
+using Soltenor.Core.Platform.Configuration;
+using Soltenor.Core.Platform.Native;
 using Soltenor.Core.ResolverHost.Engine;
-using H.Pipes;
+using Soltenor.Core.Rules;
 using LordaNia.Service.Storage;
 using LordaNia.Service.Workflow.Health;
 using Microsoft.Extensions.Logging;
@@ -38,12 +38,12 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
     private static readonly TimeSpan ResumeDetectionThreshold = TimeSpan.FromSeconds(60);
 
     private readonly IDnsFirewallEngine _engine;
-    private readonly Soltenor.Core.Rules.ControlPlaneBypassRules _defaultRules;
+    private readonly ControlPlaneBypassRules _defaultRules;
     private readonly IProtectionLevelStore _levelStore;
     private readonly IProtectionStateStore _stateStore;
     private readonly IEulaStore _eulaStore;
     private readonly IDohResolverSelector _resolver;
-    private readonly Soltenor.Core.Platform.Native.IDnsCacheFlusher _dnsCacheFlusher;
+    private readonly IDnsCacheFlusher _dnsCacheFlusher;
     private readonly IShieldNetworkClient _network;
     private readonly IResolverUnreachableWatcher _unreachableWatcher;
     private readonly IDohHealthProbe _dohHealthProbe;
@@ -71,12 +71,12 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
 
     public RealCoreEngine(
         IDnsFirewallEngine engine,
-        Soltenor.Core.Rules.ControlPlaneBypassRules defaultRules,
+        ControlPlaneBypassRules defaultRules,
         IProtectionLevelStore levelStore,
         IProtectionStateStore stateStore,
         IEulaStore eulaStore,
         IDohResolverSelector resolver,
-        Soltenor.Core.Platform.Native.IDnsCacheFlusher dnsCacheFlusher,
+        IDnsCacheFlusher dnsCacheFlusher,
         IShieldNetworkClient network,
         IResolverUnreachableWatcher unreachableWatcher,
         IDohHealthProbe dohHealthProbe,
@@ -104,7 +104,7 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
         // The OS resolver cache holds answers from before the switch: flush it whenever
         // the engine comes up or goes down.
         _cacheFlushSubscription = _engine.StatusTracker
-            .Where(status => status is Soltenor.Core.Ipc.Models.EngineStatus.Running or Soltenor.Core.Ipc.Models.EngineStatus.Stopped)
+            .Where(status => status is EngineStatus.Running or EngineStatus.Stopped)
             .DistinctUntilChanged()
             .Subscribe(_ => _dnsCacheFlusher.Flush());
 
@@ -114,7 +114,7 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
         // The first tick must not be taken for a resume from sleep.
         _lastWatchdogTickUtcTicks = DateTime.UtcNow.Ticks;
         _engineWatchdogTimer = new Timer(OnWatchdogTimer, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
-        if (Soltenor.Core.Platform.Configuration.EnvConstants.WatchdogEnabled)
+        if (EnvConstants.WatchdogEnabled)
             _engineWatchdogTimer.Change(EngineActiveCheckInterval, EngineActiveCheckInterval);
     }
 
@@ -468,15 +468,14 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
                 return;
             }
 
-            int pinnedStatus = 0;
-            if (DriverPinnedState.IsPinned(out pinnedStatus))
+            if (DriverPinnedState.IsPinned(out var pinnedStatus))
             {
                 // A pinned driver image cannot recover without a reboot; re-arming would only keep failing.
                 _failOpenStreak = 0;
                 if (_appState.Value is not LordaNia.Common.Ipc.Models.AppState.NotProtectedDueToError.MissingServiceFiles)
                 {
                     _logger.LogCritical("The {Driver} driver image is PINNED (status 0x{Status:X8}): a WFP callout could not be unregistered, so the image cannot unload and every start will keep failing. This does not recover on its own - the machine must be REBOOTED.",
-                        Soltenor.Core.Platform.Configuration.EnvConstants.DriverServiceName, pinnedStatus);
+                        EnvConstants.DriverServiceName, pinnedStatus);
                     _appState.OnNext(new AppState.NotProtectedDueToError.MissingServiceFiles());
                 }
                 return;
@@ -592,13 +591,13 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
         }
     }
 
-    private AppState MapStatus(Soltenor.Core.Ipc.Models.EngineStatus status) => status switch
+    private AppState MapStatus(EngineStatus status) => status switch
     {
-        Soltenor.Core.Ipc.Models.EngineStatus.Starting => new AppState.Connecting(),
-        Soltenor.Core.Ipc.Models.EngineStatus.Running => new AppState.ProtectedByApp(),
-        Soltenor.Core.Ipc.Models.EngineStatus.Stopped => new AppState.NotProtected(),
-        Soltenor.Core.Ipc.Models.EngineStatus.Uninitialized => new AppState.NotProtected(),
-        Soltenor.Core.Ipc.Models.EngineStatus.Faulted => new AppState.NotProtected(),
+        EngineStatus.Starting => new AppState.Connecting(),
+        EngineStatus.Running => new AppState.ProtectedByApp(),
+        EngineStatus.Stopped => new AppState.NotProtected(),
+        EngineStatus.Uninitialized => new AppState.NotProtected(),
+        EngineStatus.Faulted => new AppState.NotProtected(),
         _ => new AppState.Unknown()
     };
 }
