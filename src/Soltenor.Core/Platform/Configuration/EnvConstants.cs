@@ -1,5 +1,3 @@
-using System.Collections.Immutable;
-
 namespace Soltenor.Core.Platform.Configuration;
 
 public static class EnvConstants

@@ -2,9 +2,9 @@ namespace Soltenor.Core.Platform.Extensions;
 
 public static class EnumExtensions
 {
-    public static int ToInt<T>(this T logLevel) where T : Enum
+    public static int ToInt<T>(this T value) where T : Enum
     {
-        return Convert.ToInt32(logLevel);
+        return Convert.ToInt32(value);
     }
 
     public static T ToEnum<T>(this int value) where T : Enum

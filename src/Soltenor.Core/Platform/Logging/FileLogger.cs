@@ -1,7 +1,4 @@
-using System;
-using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
-using System.Collections.Concurrent;
 
 namespace Soltenor.Core.Platform.Logging;
 

@@ -116,8 +116,8 @@ public sealed class FileLoggerProvider : ILoggerProvider
 
                 try
                 {
-                    using var fs = new StreamWriter(_path, append: true, System.Text.Encoding.UTF8);
-                    fs.WriteLine(line);
+                    using var writer = new StreamWriter(_path, append: true, System.Text.Encoding.UTF8);
+                    writer.WriteLine(line);
                 }
                 catch
                 {

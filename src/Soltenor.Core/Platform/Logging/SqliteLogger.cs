@@ -50,7 +50,7 @@ internal sealed class SqliteLogger : ILogger
             Table: _table,
             ServiceTag: _serviceTag,
             Message: message,
-            Exception: exception is null ? null : exception.ToString()));
+            Exception: exception?.ToString()));
     }
 
     private static LogLevel ResolveMinLevel(string category, SqliteLoggerOptions options)

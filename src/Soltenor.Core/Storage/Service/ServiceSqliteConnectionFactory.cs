@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Soltenor.Core.Storage.Sqlite;
 using Soltenor.Core.Storage.Sqlite.Migrations;
 using Microsoft.Data.Sqlite;
@@ -65,7 +64,7 @@ public sealed class ServiceSqliteConnectionFactory : IServiceSqliteConnectionFac
             Environment.SpecialFolder.CommonApplicationData,
             paths.ServiceOptionsDbFileName,
             SqliteOpenMode.ReadWriteCreate,
-            3,
+            ServiceDbMigrations.CurrentVersion,
             ServiceDbMigrations.ScriptFor);
 
         _statisticsDbConfig = new SqliteDatabaseConfig(

@@ -16,7 +16,7 @@ public static class NetworkLogExporter
 			conn = SqliteConnectionHelpers.Open(cfg);
 			using SqliteCommand cmd = conn.CreateCommand();
 			cmd.CommandText = "SELECT Date, Service, Message FROM NetworkLogs ORDER BY Id DESC LIMIT @limit";
-			cmd.Parameters.Add(new SqliteParameter("@limit", (object)maxRows));
+			cmd.Parameters.Add(new SqliteParameter("@limit", maxRows));
 			StringBuilder sb = new StringBuilder();
 			sb.AppendLine($"Network requests (most recent {maxRows}, newest first)");
 			sb.AppendLine(new string('=', 60));

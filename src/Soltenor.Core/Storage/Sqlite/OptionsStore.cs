@@ -14,9 +14,8 @@ public static class OptionsStore
 		{
 			using SqliteCommand cmd = connection.CreateCommand();
 			cmd.CommandText = "SELECT Value FROM Options WHERE Key = @key";
-			cmd.Parameters.Add(new SqliteParameter("@key", (object)key));
-			object? result = cmd.ExecuteScalar();
-			return result as string;
+			cmd.Parameters.Add(new SqliteParameter("@key", key));
+			return cmd.ExecuteScalar() as string;
 		}
 	}
 
@@ -30,8 +29,8 @@ public static class OptionsStore
 		{
 			using SqliteCommand cmd = connection.CreateCommand();
 			cmd.CommandText = "INSERT OR REPLACE INTO Options (Key, Value) VALUES (@key, @value)";
-			cmd.Parameters.Add(new SqliteParameter("@key", (object)key));
-			cmd.Parameters.Add(new SqliteParameter("@value", (object)value));
+			cmd.Parameters.Add(new SqliteParameter("@key", key));
+			cmd.Parameters.Add(new SqliteParameter("@value", value));
 			cmd.ExecuteNonQuery();
 		}
 	}

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using Microsoft.Data.Sqlite;
 
 namespace Soltenor.Core.Storage.Sqlite;
@@ -8,11 +7,11 @@ public static class SqliteConnectionHelpers
 	public static SqliteConnection Open(SqliteDatabaseConfig config)
 	{
 		string path = ResolvePath(config);
-		SqliteConnection conn = new SqliteConnection(((object)new SqliteConnectionStringBuilder
+		SqliteConnection conn = new SqliteConnection(new SqliteConnectionStringBuilder
 		{
 			Mode = config.Mode,
 			DataSource = path
-		}).ToString());
+		}.ToString());
 		conn.Open();
 		if (config.MigrationScriptProvider != null && config.CurrentVersion > 0)
 		{
@@ -30,7 +29,7 @@ public static class SqliteConnectionHelpers
 		try
 		{
 			connection.Close();
-			((Component)(object)connection).Dispose();
+			connection.Dispose();
 		}
 		catch
 		{
