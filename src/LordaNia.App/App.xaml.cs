@@ -33,7 +33,7 @@ public partial class App : Application
     private static Mutex? _mutex;
 
     private readonly IServiceProvider _services;
-    public Window? AppWindow { get; private set; }
+    public Window? MainWindow { get; private set; }
 
     private TrayService? _tray;
     private NotificationService? _notifications;
@@ -88,15 +88,15 @@ public partial class App : Application
         var mainPage = _services.GetRequiredService<MainPage>();
         CrashLogger.Breadcrumb("MainPage built");
 
-        AppWindow = new Window { Content = mainPage };
-        ConfigureTitleBar(AppWindow);
-        WindowSizing.Apply(AppWindow, DefaultWindowWidth, DefaultWindowHeight, MinWindowWidth, MinWindowHeight);
+        MainWindow = new Window { Content = mainPage };
+        ConfigureTitleBar(MainWindow);
+        WindowSizing.Apply(MainWindow, DefaultWindowWidth, DefaultWindowHeight, MinWindowWidth, MinWindowHeight);
         CrashLogger.Breadcrumb("window created");
 
         _tray = new TrayService(
             _services.GetRequiredService<IUiCommandSender>(),
             _services.GetRequiredService<ICoreEventStream>(),
-            AppWindow,
+            MainWindow,
             mainPage.NavigateTo
         );
         try { _tray.Initialize(); }
@@ -106,7 +106,7 @@ public partial class App : Application
         _notifications = new NotificationService(
             _services.GetRequiredService<ICoreEventStream>(),
             _services.GetRequiredService<NotificationsEnabledStore>(),
-            AppWindow.DispatcherQueue,
+            MainWindow.DispatcherQueue,
             () =>
             {
                 _tray?.ShowWindow();
@@ -115,12 +115,12 @@ public partial class App : Application
         try { _notifications.Initialize(); }
         catch (Exception ex) { CrashLogger.Log("NotificationService.Initialize failed", ex); }
         CrashLogger.Breadcrumb("notifications init done");
-        AppWindow.AppWindow.Closing += OnWindowClosing;
-        SessionEndExit.Attach(AppWindow, OnSessionEndExit);
+        MainWindow.AppWindow.Closing += OnWindowClosing;
+        SessionEndExit.Attach(MainWindow, OnSessionEndExit);
         StartSecondInstanceListener();
 
         _versionCheckTrigger = _services.GetRequiredService<AppVersionCheckTrigger>();
-        AppWindow.Activated += OnWindowActivated;
+        MainWindow.Activated += OnWindowActivated;
         _connectedSubscription = _services
             .GetRequiredService<IClientIpcTransport>()
             .IsConnected
@@ -129,7 +129,7 @@ public partial class App : Application
         if (!IsSilentLaunch())
         {
             CrashLogger.Breadcrumb("activating window");
-            AppWindow.Activate();
+            MainWindow.Activate();
             CrashLogger.Breadcrumb("window activated");
         }
 
@@ -230,7 +230,7 @@ public partial class App : Application
 
     private void BringWindowToForeground()
     {
-        var window = AppWindow;
+        var window = MainWindow;
         if (window == null) return;
 
         window.DispatcherQueue.TryEnqueue(() =>

@@ -19,7 +19,7 @@ public sealed class UiCommandSender : IUiCommandSender, IDisposable
     private static readonly TimeSpan LookupTimeout = TimeSpan.FromSeconds(10);
 
     private readonly IClientIpcTransport _transport;
-    private readonly IDisposable _incomingSubscription;
+    private readonly IDisposable _lookupSubscription;
     private readonly IDisposable _statsSubscription;
     private readonly ConcurrentDictionary<string, TaskCompletionSource<DomainLookupResult>> _pendingLookups = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource<StatisticsSnapshot>> _pendingStats = new();
@@ -27,7 +27,7 @@ public sealed class UiCommandSender : IUiCommandSender, IDisposable
     public UiCommandSender(IClientIpcTransport transport)
     {
         _transport = transport;
-        _incomingSubscription = _transport.IncomingMessages
+        _lookupSubscription = _transport.IncomingMessages
             .OfType<FromCoreMessageDto.DomainLookupResponse>()
             .Subscribe(OnDomainLookupResponse);
         _statsSubscription = _transport.IncomingMessages
@@ -106,7 +106,7 @@ public sealed class UiCommandSender : IUiCommandSender, IDisposable
 
     public void Dispose()
     {
-        _incomingSubscription.Dispose();
+        _lookupSubscription.Dispose();
         _statsSubscription.Dispose();
         foreach (var kvp in _pendingLookups)
             kvp.Value.TrySetCanceled();

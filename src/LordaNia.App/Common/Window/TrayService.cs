@@ -110,7 +110,7 @@ public sealed class TrayService : IDisposable
         }
         catch (Exception)
         {
-            _events.RaiseError(IsActive(_state) ? "Error_ProxyStop" : "Error_ProxyStart");
+            _events.RaiseError(IsActive(_state) ? MessageKeys.ErrorProxyStop : MessageKeys.ErrorProxyStart);
         }
     }
 

@@ -68,7 +68,7 @@ namespace LordaNia.App.Features.Home
                 catch
                 {
                     ClearPending(optimistic);
-                    _events.RaiseError(turningOff ? "Error_ProxyStop" : "Error_ProxyStart");
+                    _events.RaiseError(turningOff ? MessageKeys.ErrorProxyStop : MessageKeys.ErrorProxyStart);
                 }
             }
             finally

@@ -1,39 +1,35 @@
-#pragma warning disable 105
-#nullable enable
-
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.CompilerServices;
-using WinRT;
+using LordaNia.App.Common.Environment;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Documents;
+using Windows.System;
 
 namespace LordaNia.App.Features.LicenseAgreement {
 
-    /// <summary>
-    /// LicenseAgreementView
-    /// </summary>
-    public sealed partial class LicenseAgreementView : global::Microsoft.UI.Xaml.Controls.UserControl
+    public sealed partial class LicenseAgreementView : UserControl
     {
-        private readonly LordaNia.App.Common.Environment.IAppEnvUseCase _env;
+        private readonly IAppEnvUseCase _env;
 
         public event EventHandler Agreed;
 
-        public LicenseAgreementView(LordaNia.App.Common.Environment.IAppEnvUseCase env)
+        public LicenseAgreementView(IAppEnvUseCase env)
         {
             _env = env ?? throw new ArgumentNullException(nameof(env));
             InitializeComponent();
         }
 
-        private async void TermsLink_Click(global::Microsoft.UI.Xaml.Documents.Hyperlink sender, global::Microsoft.UI.Xaml.Documents.HyperlinkClickEventArgs args)
+        private async void TermsLink_Click(Hyperlink sender, HyperlinkClickEventArgs args)
         {
-            await global::Windows.System.Launcher.LaunchUriAsync(_env.TermsOfServiceUrl);
+            await Launcher.LaunchUriAsync(_env.TermsOfServiceUrl);
         }
 
-        private async void PrivacyLink_Click(global::Microsoft.UI.Xaml.Documents.Hyperlink sender, global::Microsoft.UI.Xaml.Documents.HyperlinkClickEventArgs args)
+        private async void PrivacyLink_Click(Hyperlink sender, HyperlinkClickEventArgs args)
         {
-            await global::Windows.System.Launcher.LaunchUriAsync(_env.PrivacyPolicyUrl);
+            await Launcher.LaunchUriAsync(_env.PrivacyPolicyUrl);
         }
 
-        private void AgreeButton_Click(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+        private void AgreeButton_Click(object sender, RoutedEventArgs e)
         {
             Agreed?.Invoke(this, EventArgs.Empty);
         }

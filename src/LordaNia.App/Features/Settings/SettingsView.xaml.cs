@@ -64,7 +64,7 @@ public sealed partial class SettingsView : UserControl
     /// </summary>
     private async void OnGenerateLogClicked(object sender, EventArgs e)
     {
-        if (Application.Current is not App { AppWindow: not null } app)
+        if (Application.Current is not App { MainWindow: not null } app)
         {
             return;
         }
@@ -75,7 +75,7 @@ public sealed partial class SettingsView : UserControl
             SuggestedFileName = "LordaNia-diagnostics"
         };
         picker.FileTypeChoices.Add(Loc.Get("SETTINGS_DIAGNOSTICS_FILE_TYPE"), new List<string> { ".zip" });
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(app.AppWindow));
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(app.MainWindow));
 
         var saveFile = await picker.PickSaveFileAsync();
         if (saveFile is null)
@@ -84,30 +84,29 @@ public sealed partial class SettingsView : UserControl
         }
         try
         {
-            var temp = Path.Combine(Path.GetTempPath(), $"lordania-diag-{Guid.NewGuid():N}");
-            Directory.CreateDirectory(temp);
+            var diagnosticsDirectory = Path.Combine(Path.GetTempPath(), $"lordania-diag-{Guid.NewGuid():N}");
+            Directory.CreateDirectory(diagnosticsDirectory);
             try
             {
-                File.WriteAllText(Path.Combine(temp, "info.txt"), BuildDiagnosticsInfo());
-                File.WriteAllText(Path.Combine(temp, "network-requests.txt"),
+                File.WriteAllText(Path.Combine(diagnosticsDirectory, "info.txt"), BuildDiagnosticsInfo());
+                File.WriteAllText(Path.Combine(diagnosticsDirectory, "network-requests.txt"),
                     NetworkLogExporter.BuildNetworkLogReport(
                         EnvConstants.AppName,
-                        EnvConstants.ServiceOptionsDbFileName,
-                        500));
-                CopyLogs(temp);
+                        EnvConstants.ServiceOptionsDbFileName));
+                CopyLogs(diagnosticsDirectory);
 
-                var zipPath = temp + ".zip";
+                var zipPath = diagnosticsDirectory + ".zip";
                 if (File.Exists(zipPath))
                 {
                     File.Delete(zipPath);
                 }
-                ZipFile.CreateFromDirectory(temp, zipPath);
+                ZipFile.CreateFromDirectory(diagnosticsDirectory, zipPath);
                 File.Copy(zipPath, saveFile.Path, overwrite: true);
                 File.Delete(zipPath);
             }
             finally
             {
-                TryDeleteDirectory(temp);
+                TryDeleteDirectory(diagnosticsDirectory);
             }
         }
         catch (Exception)

@@ -2,6 +2,7 @@ using LordaNia.App.Common;
 using LordaNia.App.Common.Environment;
 using LordaNia.App.Common.Ipc;
 using LordaNia.App.Common.Layout;
+using LordaNia.Common.Ipc.Models;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using System;
@@ -106,7 +107,7 @@ public sealed partial class StatisticsView : UserControl
         var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
         package.SetText(domain);
         Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
-        _events.RaiseSuccess("Success_DomainCopied");
+        _events.RaiseSuccess(MessageKeys.SuccessDomainCopied);
     }
 
     private async void OnSubmitForReviewRequested(object? sender, string domain)
