@@ -19,8 +19,8 @@ public sealed class CryptographyException : Exception
     /// <summary>
     /// Builds the canonical payload-too-large exception. RSA-OAEP-SHA256 has a hard
     /// limit of k - 2 * hLen - 2 bytes of plaintext per call, where k is the modulus's
-    /// byte length and hLen is the SHA-256 hash size (32). The client fails loudly here
-    /// per spec Sec. 4.3; the remedy is a larger server public key rather than chunking
+    /// byte length and hLen is the SHA-256 hash size (32). The client fails loudly here;
+    /// the remedy is a larger server public key rather than chunking
     /// the payload (which would require hybrid envelope-encryption).
     /// </summary>
     public static CryptographyException PayloadTooLargeForKey(int payloadSize, int maxSize)

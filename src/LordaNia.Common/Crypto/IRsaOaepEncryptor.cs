@@ -7,7 +7,7 @@ public interface IRsaOaepEncryptor
     /// <summary>
     /// Encrypts data with the given public key using OAEP-SHA256. Throws
     /// CryptographyException.PayloadTooLargeForKey when the plaintext is longer than
-    /// the key permits (spec Sec. 4.3).
+    /// the key permits.
     /// </summary>
     byte[] EncryptOaepSha256(ReadOnlySpan<byte> plaintext, RSA publicKey);
 }

@@ -27,7 +27,7 @@ public sealed class JwtBuilder : IJwtBuilder
     /// given RSA private key. The returned string always contains exactly two '.'
     /// separators (three segments total); the signing input is the ASCII bytes of
     /// "headerB64.payloadB64", NOT the base64 of those bytes, which is the wire-format
-    /// gotcha that would otherwise fail server-side RS256 validation (spec Sec. 4.2).
+    /// gotcha that would otherwise fail server-side RS256 validation.
     /// </summary>
     public string BuildRs256(ReadOnlySpan<byte> payloadJsonUtf8, RSA privateKey)
     {

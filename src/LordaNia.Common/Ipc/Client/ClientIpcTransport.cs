@@ -169,7 +169,7 @@ public sealed class ClientIpcTransport : IClientIpcTransport
     }
 
     /// <summary>
-    /// Write one message with a timeout (spec Sec. 4.5). The caller is responsible for
+    /// Write one message with a timeout. The caller is responsible for
     /// reconnect/retry on failure.
     /// </summary>
     private async Task WriteOnceAsync(string json)
@@ -203,7 +203,7 @@ public sealed class ClientIpcTransport : IClientIpcTransport
     /// <summary>
     /// Long-running background loop that forces a periodic pipe operation so the UI's
     /// idea of IsConnected stays current, and so a service that just came back up is
-    /// noticed within HeartbeatInterval even with no user action (spec Sec. 4.5).
+    /// noticed within HeartbeatInterval even with no user action.
     ///
     /// Why not poll _client.IsConnected? H.Pipes keeps that flag "true" after a link
     /// has been established once, even when the other end has vanished - the flag
