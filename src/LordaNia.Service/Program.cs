@@ -1,5 +1,6 @@
 using Soltenor.Core.Platform.Configuration;
 using Soltenor.Core.Platform.Logging;
+using Soltenor.Core.Storage.Shared;
 using Soltenor.Core.Storage.Sqlite;
 using LordaNia.Common.Ipc.Service;
 using LordaNia.Service;
@@ -78,7 +79,7 @@ builder.Services.AddSingleton<IServiceIpcTransport, ServiceIpcTransport>();
 builder.Services.AddLordaNiaEngine();
 
 builder.Services.AddSingleton<IStatisticsQuery>(sp =>
-	new StatisticsQuery(sp.GetRequiredService<Soltenor.Core.Storage.Shared.IStatisticsRepository>()));
+	new StatisticsQuery(sp.GetRequiredService<IStatisticsRepository>()));
 
 builder.Services.AddSingleton<ICoreEventPublisher, CoreEventPublisher>();
 builder.Services.AddSingleton<IUiCommandHandler, UiCommandHandler>();

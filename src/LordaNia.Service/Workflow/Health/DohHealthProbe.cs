@@ -32,7 +32,7 @@ namespace LordaNia.Service.Workflow.Health
                 request.Headers.Accept.ParseAdd("application/dns-message");
                 // Request HTTP/2 or higher.
                 request.Version = System.Net.HttpVersion.Version20;
-                request.VersionPolicy = System.Net.Http.HttpVersionPolicy.RequestVersionOrHigher;
+                request.VersionPolicy = HttpVersionPolicy.RequestVersionOrHigher;
 
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 cts.CancelAfter(ProbeTimeout);
@@ -64,7 +64,7 @@ namespace LordaNia.Service.Workflow.Health
         // Header: id=0x1234, RD=1, QDCOUNT=1; Q: len-prefixed labels, QTYPE=A(1), QCLASS=IN(1).
         private static byte[] BuildDnsQuery(string name)
         {
-            using var ms = new System.IO.MemoryStream();
+            using var ms = new MemoryStream();
             ms.Write(new byte[] { 0x12, 0x34, 0x01, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
             foreach (string label in name.Split('.', StringSplitOptions.RemoveEmptyEntries))
             {
