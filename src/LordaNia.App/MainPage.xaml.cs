@@ -57,7 +57,7 @@ public sealed partial class MainPage : Page
         this._homeView = new HomeView(homeViewModel);
         this._statisticsView = new StatisticsView(statisticsViewModel, env, events);
         this._domainLookupView = new DomainLookupView(domainLookupViewModel, env);
-        this._settingsView = new SettingsView(env);
+        this._settingsView = new SettingsView(env, events);
         this._licenseAgreementView = new LicenseAgreementView(env);
         this._licenseAgreementView.Agreed += this.OnLicenseAgreed;
 

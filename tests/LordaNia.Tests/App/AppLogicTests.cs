@@ -65,15 +65,23 @@ public sealed class AppLogicTests
     public async Task Home_level_picker_changes_the_service_level()
     {
         using var home = new ServiceHome();
-        using var service = home.Start();
+        var service = home.Start();
         await using var app = new AppSide(home.PipeName);
         var viewModel = new HomeViewModel(app.Commands, app.Events);
-        await Next(viewModel.ProtectionLevel, l => l == ProtectionLevel.Off);
+        using (service)
+        {
+            await Next(viewModel.ProtectionLevel, l => l == ProtectionLevel.Off);
 
-        await viewModel.ChangeProtectionLevelAsync(ProtectionLevel.Family);
+            await viewModel.ChangeProtectionLevelAsync(ProtectionLevel.Family);
 
-        await Next(viewModel.ProtectionLevel, l => l == ProtectionLevel.Family);
-        Assert.Contains("soltenor-family", File.ReadAllText(home.TomlPath));
+            await Next(viewModel.ProtectionLevel, l => l == ProtectionLevel.Family);
+            Assert.Contains("soltenor-family", File.ReadAllText(home.TomlPath));
+        }
+
+        // With the service gone the change cannot be sent, and the user is told.
+        var error = Next(app.Events.ErrorMessageKey, _ => true);
+        await viewModel.ChangeProtectionLevelAsync(ProtectionLevel.Protected);
+        Assert.Equal(MessageKeys.ErrorCommandProcessing, await error);
     }
 
     [Fact]

@@ -6,7 +6,7 @@ namespace LordaNia.App.Common.Environment;
 public sealed class AppEnvUseCase : IAppEnvUseCase
 {
     public Uri PrivacyPolicyUrl => IsFrench
-        ? new Uri("https://www.dns-shield.example/en/canadian-shield/privacy/")
+        ? new Uri("https://www.dns-shield.example/fr/canadian-shield/privacy/")
         : new Uri("https://www.dns-shield.example/en/canadian-shield/privacy/");
 
     public Uri TermsOfServiceUrl => IsFrench

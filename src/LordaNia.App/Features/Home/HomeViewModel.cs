@@ -109,6 +109,7 @@ namespace LordaNia.App.Features.Home
             }
             catch
             {
+                _events.RaiseError(MessageKeys.ErrorCommandProcessing);
             }
             finally
             {

@@ -8,7 +8,9 @@ using Windows.Storage.Pickers;
 using Windows.System;
 using LordaNia.App.Common;
 using LordaNia.App.Common.Environment;
+using LordaNia.App.Common.Ipc;
 using LordaNia.App.Common.Layout;
+using LordaNia.Common.Ipc.Models;
 using Soltenor.Core.Platform.Configuration;
 using Soltenor.Core.Storage.Sqlite;
 using Microsoft.UI.Xaml;
@@ -23,10 +25,12 @@ namespace LordaNia.App.Features.Settings;
 public sealed partial class SettingsView : UserControl
 {
     private readonly IAppEnvUseCase _env;
+    private readonly ICoreEventStream _events;
 
-    public SettingsView(IAppEnvUseCase env)
+    public SettingsView(IAppEnvUseCase env, ICoreEventStream events)
     {
         _env = env;
+        _events = events;
         InitializeComponent();
 
         // Responsive: the content padding follows the current width.
@@ -111,7 +115,8 @@ public sealed partial class SettingsView : UserControl
         }
         catch (Exception)
         {
-            // Diagnostics export failed; not fatal.
+            // Diagnostics export failed; not fatal, but the user is told.
+            _events.RaiseError(MessageKeys.ErrorDiagnosticsExport);
         }
     }
 
@@ -140,8 +145,9 @@ public sealed partial class SettingsView : UserControl
         {
             try
             {
-                var fileName = Path.GetFileName(file);
-                File.Copy(file, Path.Combine(destination, fileName), overwrite: true);
+                var target = Path.Combine(destination, Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.Copy(file, target, overwrite: true);
             }
             catch (Exception)
             {

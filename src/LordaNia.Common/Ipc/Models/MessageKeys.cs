@@ -19,4 +19,5 @@ public static class MessageKeys
     public const string ErrorDomainLookupTimeout = "Error_DomainLookupTimeout";
     public const string ErrorNoConnection = "Error_NoConnection";
     public const string ErrorStatistics = "Error_Statistics";
+    public const string ErrorDiagnosticsExport = "Error_DiagnosticsExport";
 }
