@@ -13,7 +13,7 @@ public sealed class CertificateManager : ICertificateManager
 
     public void InstallRootCertificate()
     {
-        var cert = new X509Certificate2(_certificatePath);
+        using var cert = new X509Certificate2(_certificatePath);
 
         using var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
         store.Open(OpenFlags.ReadWrite);

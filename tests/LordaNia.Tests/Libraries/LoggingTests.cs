@@ -70,6 +70,20 @@ public sealed class LoggingTests : IDisposable
         Assert.Equal(["Error LordaNia.Service.Workflow.RealCoreEngine engine failed"], diagnostics);
     }
 
+    [Fact]
+    public void Sqlite_logger_writes_the_entries_still_queued_when_it_is_disposed()
+    {
+        var dbPath = Path.Combine(_dir, "data.db");
+        using (var provider = new SqliteLoggerProvider(new SqliteLoggerOptions { DbPath = dbPath }))
+        {
+            provider.CreateLogger("LordaNia.Service.Workflow.RealCoreEngine").LogError("written at shutdown");
+        }
+
+        using var connection = new SqliteConnection($"Data Source={dbPath};Pooling=False");
+        connection.Open();
+        Assert.Equal(["written at shutdown"], Rows(connection, "SELECT Message FROM Diagnostics"));
+    }
+
     private static List<string> Rows(SqliteConnection connection, string sql)
     {
         using var command = connection.CreateCommand();

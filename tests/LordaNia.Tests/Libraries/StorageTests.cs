@@ -74,6 +74,7 @@ public sealed class StorageTests : IDisposable
         Assert.Equal("SOLTENOR Canadian Shield - Malware Blocked", records["malware.test."].BlockReason);
         Assert.Equal(["stranger.test."], records.Values.Where(r => r.NotACustomer).Select(r => r.Url));
         Assert.Equal(1, repository.GetBootstrapFallbackCountFrom(now.AddHours(-1)));
+        Assert.Contains(repository.GetDataForLogs(now.AddHours(-1)), line => line.Contains("| plain.test. | NULL | soltenor-protected |"));
 
         log.AddMany(4500, now.AddDays(-2));
         Assert.Equal(4501, repository.DeleteOlderThan(now.AddDays(-1)));

@@ -182,7 +182,6 @@ public sealed class SqliteLoggerProvider : ILoggerProvider
         }
         _disposed = true;
 
-        _cts.Cancel();
         _queue.Writer.TryComplete();
 
         try
@@ -195,6 +194,7 @@ public sealed class SqliteLoggerProvider : ILoggerProvider
             // is best-effort and must not block indefinitely.
         }
 
+        _cts.Cancel();
         _cts.Dispose();
         _loggers.Clear();
     }

@@ -54,9 +54,9 @@ public class StatisticsRepository : IStatisticsRepository
             return 0;
         }
 
+        var totalDeleted = 0;
         try
         {
-            var totalDeleted = 0;
             int deleted;
             do
             {
@@ -76,7 +76,7 @@ public class StatisticsRepository : IStatisticsRepository
         catch (Exception ex)
         {
             _logger.LogError(ex, "DeleteOlderThan query failed.");
-            return 0;
+            return totalDeleted;
         }
     }
 
@@ -266,7 +266,7 @@ public class StatisticsRepository : IStatisticsRepository
         for (int i = 0; i < reader.FieldCount; i++)
         {
             if (i > 0) sb.Append(" | ");
-            sb.Append(reader[i]?.ToString() ?? "NULL");
+            sb.Append(reader.IsDBNull(i) ? "NULL" : reader[i].ToString());
         }
         return sb.ToString();
     }

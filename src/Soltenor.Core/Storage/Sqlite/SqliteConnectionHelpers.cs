@@ -15,7 +15,15 @@ public static class SqliteConnectionHelpers
 		conn.Open();
 		if (config.MigrationScriptProvider != null && config.CurrentVersion > 0)
 		{
-			SqliteMigrationRunner.Migrate(conn, config.CurrentVersion, config.MigrationScriptProvider);
+			try
+			{
+				SqliteMigrationRunner.Migrate(conn, config.CurrentVersion, config.MigrationScriptProvider);
+			}
+			catch
+			{
+				conn.Dispose();
+				throw;
+			}
 		}
 		return conn;
 	}
