@@ -40,6 +40,7 @@ internal static class BlockedDomainGrouping
         var categorySlugs = reasonTexts
             .Where(text => !string.IsNullOrEmpty(text))
             .Select(MapEdeTextToCategory)
+            .Where(slug => slug != null)
             .ToList();
 
         var orgCategory = categorySlugs

@@ -251,6 +251,8 @@ public sealed class RealCoreEngine : ICoreEngine, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "ChangeProtectionLevelAsync to {Level} failed", level);
+            _protectionLevel.OnNext(_levelStore.Get());
+            throw;
         }
         finally { _gate.Release(); }
     }

@@ -33,6 +33,7 @@ public sealed class BlockedDomainGroupingTests
     [Theory]
     [InlineData(new[] { "Custom policy", "SOLTENOR Canadian Shield - Phishing Blocked" }, "soltenor-protect-phishing")]
     [InlineData(new[] { "Custom policy" }, "Custom policy")]
+    [InlineData(new[] { "SOLTENOR Canadian Shield - Blocked", "Custom policy" }, "Custom policy")]
     [InlineData(new[] { "SOLTENOR Canadian Shield - Blocked" }, null)]
     public void The_organisation_category_is_preferred_and_the_generic_text_gives_none(string[] reasons, string? expected)
     {

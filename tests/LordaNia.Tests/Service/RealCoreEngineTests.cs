@@ -83,6 +83,10 @@ public sealed class RealCoreEngineTests
         Assert.Equal(ProtectionLevel.Family, _host.Level);
         Assert.Equal(ProtectionLevel.Family, _core.CurrentProtectionLevel);
         Assert.IsType<AppState.ProtectedByApp>(_core.CurrentAppState);
+
+        _engine.FailStart = true;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _core.ChangeProtectionLevelAsync(ProtectionLevel.Protected, CancellationToken.None));
+        Assert.Equal((ProtectionLevel.Protected, ProtectionLevel.Protected), (_host.Level, _core.CurrentProtectionLevel));
     }
 
     [Fact]

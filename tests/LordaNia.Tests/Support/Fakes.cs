@@ -58,6 +58,7 @@ internal sealed class FakeFirewallEngine : IDnsFirewallEngine
 {
     private readonly BehaviorSubject<EngineStatus> _status = new(EngineStatus.Uninitialized);
     public bool DriverInstalled { get; set; } = true;
+    public bool FailStart { get; set; }
     public int Starts { get; private set; }
     public int Stops { get; private set; }
     public List<RulesFile> AppliedRules { get; } = new();
@@ -70,6 +71,7 @@ internal sealed class FakeFirewallEngine : IDnsFirewallEngine
     public Task StartAsync(CancellationToken ct)
     {
         Starts++;
+        if (FailStart) throw new InvalidOperationException("Driver bridge Start failed.");
         _status.OnNext(EngineStatus.Starting);
         IsRunning = true;
         _status.OnNext(EngineStatus.Running);

@@ -98,6 +98,7 @@ namespace LordaNia.Service.Storage.Registration
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Failed to clear registration store.");
+                    throw;
                 }
             }
         }

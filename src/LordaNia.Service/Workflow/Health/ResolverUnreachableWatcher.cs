@@ -27,7 +27,8 @@ namespace LordaNia.Service.Workflow.Health
         {
             _statistics = statistics ?? throw new ArgumentNullException(nameof(statistics));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-            _loop = Task.Run(LoopAsync);
+            CancellationToken token = _cts.Token;
+            _loop = Task.Run(() => LoopAsync(token));
         }
 
         public IObservable<Unit> Detected => _detected.AsObservable();
@@ -45,11 +46,11 @@ namespace LordaNia.Service.Workflow.Health
             _cts.Dispose();
         }
 
-        private async Task LoopAsync()
+        private async Task LoopAsync(CancellationToken ct)
         {
             try
             {
-                while (await _timer.WaitForNextTickAsync(_cts.Token))
+                while (await _timer.WaitForNextTickAsync(ct))
                 {
                     try
                     {
