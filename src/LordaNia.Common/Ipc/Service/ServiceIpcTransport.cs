@@ -44,10 +44,18 @@ public sealed class ServiceIpcTransport : IServiceIpcTransport, IAsyncDisposable
     }
 
     /// <inheritdoc/>
-    public Task StopAsync()
+    public async Task StopAsync()
     {
         _watchdogCts.Cancel();
-        return _server.StopAsync(default);
+        await _rebuildGate.WaitAsync();
+        try
+        {
+            await _server.StopAsync(default);
+        }
+        finally
+        {
+            _rebuildGate.Release();
+        }
     }
 
     /// <inheritdoc/>
@@ -68,6 +76,7 @@ public sealed class ServiceIpcTransport : IServiceIpcTransport, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _watchdogCts.Cancel();
+        await _rebuildGate.WaitAsync();
         try
         {
             await _server.StopAsync(default);
@@ -75,6 +84,10 @@ public sealed class ServiceIpcTransport : IServiceIpcTransport, IAsyncDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error stopping pipe server during dispose");
+        }
+        finally
+        {
+            _rebuildGate.Release();
         }
 
         _commands.OnCompleted();
